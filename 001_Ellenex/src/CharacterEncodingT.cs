@@ -1,0 +1,13 @@
+using System.Xml.Serialization;
+
+[System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.6.1055.0")]
+[System.SerializableAttribute()]
+[System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.io-link.com/IODD/2010/10")]
+public enum CharacterEncodingT {
+    
+    [System.Xml.Serialization.XmlEnumAttribute("UTF-8")]
+    UTF8,
+    
+    [System.Xml.Serialization.XmlEnumAttribute("US-ASCII")]
+    USASCII,
+}

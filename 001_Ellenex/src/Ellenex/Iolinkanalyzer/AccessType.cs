@@ -1,0 +1,8 @@
+namespace Ellenex.IolinkAnalyzer
+{
+    public enum AccessType
+    {
+        ACCESS_READ = 0,
+        ACCESS_WRITE
+    }
+}

@@ -1,0 +1,9 @@
+namespace Ellenex.IolinkAnalyzer
+{
+    public enum EventInstance
+    {
+        UNKNOWN = 0,
+        RESRVED = 1,
+        APPLICATION = 2
+    }
+}

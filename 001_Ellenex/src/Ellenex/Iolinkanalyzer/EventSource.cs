@@ -1,0 +1,8 @@
+namespace Ellenex.IolinkAnalyzer
+{
+    public enum EventSource
+    {
+        DEVICE = 0,
+        MASTER = 1
+    }
+}

@@ -1,0 +1,8 @@
+namespace Ellenex.IolinkAnalyzer
+{
+    internal enum FsPdDetectionMode
+    {
+        AUTO = 0,
+        MANUAL = 1
+    }
+}

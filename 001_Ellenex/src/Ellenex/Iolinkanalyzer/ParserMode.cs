@@ -1,0 +1,8 @@
+namespace Ellenex.IolinkAnalyzer
+{
+    public enum ParserMode
+    {
+        AUTO = 0,
+        MANUAL = 1
+    }
+}

@@ -1,0 +1,8 @@
+namespace HidLibrary
+{
+    enum DeviceMode
+    {
+        NonOverlapped,
+        Overlapped
+    }
+}

@@ -1,0 +1,4 @@
+namespace HidLibrary
+{
+    delegate void ReadReportCallback(HidReport report);
+}

@@ -1,0 +1,10 @@
+using System.Xml.Serialization;
+
+[System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.6.1055.0")]
+[System.SerializableAttribute()]
+[System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.io-link.com/IODD/2010/10")]
+public enum IOLinkCommNetworkProfileTCompatibleWith {
+    
+    [System.Xml.Serialization.XmlEnumAttribute("V1.0")]
+    V10,
+}
