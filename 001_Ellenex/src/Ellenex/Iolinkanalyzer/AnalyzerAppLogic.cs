@@ -355,7 +355,7 @@ namespace Ellenex.IolinkAnalyzer
       }
       else
       {
-        CaptureFileHeaderXml header = new CaptureFileHeaderXml();
+        HeaderXml header = new HeaderXml();
         header.DateOfCreation = DateTime.Now;
         header.Comments = "";
         header.DeviceSerialNumber = _devInfo.SerialNumberString;

@@ -358,7 +358,7 @@ namespace Ellenex.IolinkAnalyzer
             this.PreOperateMSequenceCapabilityCode = new DeviceInfoIntegerItem();
             // Revision ID is flagged for hexadecimal display. The other integer items use the
             // default.
-            this.RevisionId = new DeviceInfoIntegerItem(showAsHex: true);
+            this.RevisionId = new DeviceInfoIntegerItem(hex: true);
 
             this.PdInDescriptor = new DeviceInfoPdDescItem();
             this.PdOutDescriptor = new DeviceInfoPdDescItem();

@@ -1,4 +1,3 @@
-using Ellenex.IolinkAnalyzer.Properties;
 using System;
 using System.Buffers.Binary;
 

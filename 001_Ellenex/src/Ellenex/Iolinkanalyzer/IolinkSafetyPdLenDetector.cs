@@ -1,4 +1,3 @@
-using Ellenex.IolinkAnalyzer.Properties;
 using System;
 using System.Buffers.Binary;
 
@@ -54,16 +53,19 @@ namespace Ellenex.IolinkAnalyzer
             {
                 for (int index = 0; index < pdLen; index++)
                 {
-                    // The read needs two bytes after index, so the array must be at least index +
-                    // 3 long; pdLen alone does not bound this read.
-                    ushort receviedCrc = BinaryPrimitives.ReadUInt16BigEndian(pd.AsSpan(index + 1));
-                    crc = IolinkSafetyCheksum.CalcCrc16(crc, pd[index]);
-                    // index >= 1 demands at least two bytes before the CRC, so the shortest
-                    // detected PDU is 4 bytes.
-                    if (crc == receviedCrc && index >= 1)
+                    // Stops once fewer than two bytes follow index, so the read stays inside
+                    // pdLen.
+                    if (index <= (pdLen - 3))        // prevent index out of range exception
                     {
-                        detectedLen = (index + 1) + 2;
-                        break;
+                        ushort receviedCrc = BinaryPrimitives.ReadUInt16BigEndian(pd.AsSpan(index + 1));
+                        crc = IolinkSafetyCheksum.CalcCrc16(crc, pd[index]);
+                        // index >= 1 demands at least two bytes before the CRC, so the shortest
+                        // detected PDU is 4 bytes.
+                        if (crc == receviedCrc && index >= 1)
+                        {
+                            detectedLen = (index + 1) + 2;
+                            break;
+                        }
                     }
                 }
             }

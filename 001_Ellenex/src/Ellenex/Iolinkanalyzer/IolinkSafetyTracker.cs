@@ -1,4 +1,3 @@
-using Ellenex.IolinkAnalyzer.Properties;
 
 namespace Ellenex.IolinkAnalyzer
 {

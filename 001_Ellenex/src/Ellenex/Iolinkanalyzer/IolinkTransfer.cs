@@ -1,4 +1,3 @@
-using Ellenex.IolinkAnalyzer.Properties;
 using Ellenex.Util;
 using System.Collections.Generic;
 using System.Xml.Serialization;

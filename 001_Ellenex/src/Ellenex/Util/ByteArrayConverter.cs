@@ -17,6 +17,11 @@ namespace Ellenex.Util
             return ByteArrayToHexString(arr, 0, len);
         }
 
+        public static string ByteArrayToHexString(byte[] arr, uint len)
+        {
+            return ByteArrayToHexString(arr, 0, (int)len);
+        }
+
         public static string ByteArrayToHexString(byte[] arr, int offset, int len)
         {
             int i;

@@ -39,6 +39,7 @@ namespace Ellenex.IolinkAnalyzer.FileHandling
             xml.Header.FirmwareVersion = firmwareVersion;
             xml.Header.FirmwareBuildNr = uniqueBuildNr;
             xml.Header.SoftwareVersion = softwareVersionString;
+            xml.Header.StoringSoftwareVersion = storingSoftwareVersionString;
             xml.Header.Comments = "";
             xml.Header.DateOfCreation = System.DateTime.Now;
 
@@ -82,6 +83,7 @@ namespace Ellenex.IolinkAnalyzer.FileHandling
             xml.Header.FirmwareVersion = firmwareVersion;
             xml.Header.FirmwareBuildNr = uniqueBuildNr;
             xml.Header.SoftwareVersion = softwareVersionString;
+            xml.Header.StoringSoftwareVersion = storingSoftwareVersionString;
             xml.Header.Comments = "";
             xml.Header.DateOfCreation = System.DateTime.Now;
 

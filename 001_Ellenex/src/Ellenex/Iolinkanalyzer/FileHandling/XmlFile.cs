@@ -174,6 +174,52 @@ namespace Ellenex.IolinkAnalyzer.FileHandling
     }
     #endregion ParseSettingsXml
 
+    #region HeaderXml
+    /// <summary>
+    /// Class storing the xml data for the file header
+    /// </summary>
+    public class HeaderXml
+    {
+        #region Public Properties
+        public string DeviceSerialNumber { get; set; }
+
+        public string FirmwareVersion { get; set; }
+
+        public string FirmwareBuildNr { get; set; }
+
+        public string SoftwareVersion { get; set; }
+
+        public string StoringSoftwareVersion { get; set; }
+
+        public string Comments { get; set; }
+
+        public DateTime DateOfCreation { get; set; }
+
+        public int FileFormatVersion { get; set; } = 1;
+        #endregion Public Properties
+
+        #region Constructors
+        public HeaderXml() { }
+        #endregion Constructors
+    }
+    #endregion HeaderXml
+
+    #region DeviceLicenseHashes
+    /// <summary>
+    /// Class storing the license hashes of the features a capture was made with
+    /// </summary>
+    public class DeviceLicenseHashesXml
+    {
+        #region Public Properties
+        public List<DeviceLicenseHashXml> Features { get; set; } = new List<DeviceLicenseHashXml>();
+        #endregion Public Properties
+
+        #region Constructors
+        public DeviceLicenseHashesXml() { }
+        #endregion Constructors
+    }
+    #endregion DeviceLicenseHashes
+
     #region DeviceLicenseHash
     public class DeviceLicenseHashXml
     {
