@@ -469,7 +469,7 @@ namespace Ellenex.IolinkAnalyzer
                       _logger.Info("  Connected to device {0}", devInfo.ToString());
                       if (devInfo.FirmwareLabel == "IOLINK_ANALYZER")
                       {
-                        if (IolinkAnalyzerCom.VerifyFirmwareVersion(devInfo, FIRMWARE_MAJOR, FIRMWARE_MINOR, FIRMWARE_BUILD))
+                        if (IolinkAnalyzerCom.VerifyFirmwareVersion(devInfo, FIRMWARE_MAJOR, FIRMWARE_MINOR, FIRMWARE_BUILD, FIRMWARE_MAJOR, FIRMWARE_MINOR, FIRMWARE_BUILD))
                         {
                           _logger.Info("  Firmware Version valid");
                           // Any capture still running on the device is stopped before the new

@@ -442,7 +442,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
             var buffer = new List<byte>();
             this.SendStartMessage(buffer);
             this.SendByteEscapedWithChecksum(buffer, 0);
-            this.SendByteEscapedWithChecksum(buffer, (byte)MsgId.WRITE_LICENSE);
+            this.SendByteEscapedWithChecksum(buffer, (byte)MsgId.WRITE_LICENSE_REQUEST);
             foreach (var b in License)
             {
                 this.SendByteEscapedWithChecksum(buffer, b);

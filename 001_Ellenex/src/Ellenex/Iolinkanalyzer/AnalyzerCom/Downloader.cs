@@ -111,7 +111,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
 
             // Connect to AL
             //
-            _com.Disconnect(doBootloaderReboot: false);
+            _com.Disconnect(stopCapture: false);
             var deviceInfos = readDeviceInfos();
 
             if (deviceInfos.Count > 0)
@@ -127,7 +127,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
                     {
                         // Device is not in bootloader -> start bootloader, reconnect and test again
                         _com.StartBootloader();
-                        _com.Disconnect(doBootloaderReboot: false);
+                        _com.Disconnect(stopCapture: false);
                         // Gives the device time to re-enumerate over USB in bootloader mode before
                         // it is listed again.
                         Thread.Sleep(4000);
@@ -219,7 +219,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
                         _com.Connect(matchingSerialNr);
 
                         _com.StartBootloader();
-                        _com.Disconnect(doBootloaderReboot: false);
+                        _com.Disconnect(stopCapture: false);
                         Thread.Sleep(4000);
 
                         // if the bootloader serial number is known, connect to it directly. Otherwise
@@ -262,7 +262,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
                     var inf = _com.GetDeviceInfo();
                     ret.Add(new Tuple<string, DeviceInfoMessage>(sn, inf));
 
-                    _com.Disconnect(doBootloaderReboot: false);
+                    _com.Disconnect(stopCapture: false);
                 }
             }
             return ret;

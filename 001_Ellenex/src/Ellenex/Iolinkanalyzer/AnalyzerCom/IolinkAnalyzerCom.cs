@@ -128,12 +128,12 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
         }
 
         /// <summary>
-        /// autoMode true selects SYNC, false selects MANUAL; StopCapture uses SILENT for the same
+        /// autoMode true selects AUTO, false selects MANUAL; StopCapture uses SILENT for the same
         /// command.
         /// </summary>
         public void StartCapture(bool autoMode, int? timeout)
         {
-            var msg = new SetModeMessage(autoMode ? SetMode.SYNC : SetMode.MANUAL);
+            var msg = new SetModeMessage(autoMode ? SetMode.AUTO : SetMode.MANUAL);
             _deviceCom.SendMsgWithConfirm(new ProtocolRawMessage(msg.CompileMessage()), timeout ?? DefaultTimeout);
         }
 
@@ -270,7 +270,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
                     _errorData = message.Payload[1];
                     errorReceivedWait.Set();
                 }
-                else if (message.Payload[0] == (byte)MsgId.RAW_FRAME)
+                else if (message.Payload[0] == (byte)MsgId.IO_LINK_FRAME)
                 {
                     // Frames shorter than 8 bytes are dropped without notice.
                     if (message.PayloadLen >= 8)
@@ -307,7 +307,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
                         DeviceInfoReceived(m);
                     }
                 }
-                else if (message.Payload[0] == (byte)MsgId.READ_LICENSE)
+                else if (message.Payload[0] == (byte)MsgId.READ_LICENSE_DATA)
                 {
                     LicenseDataMessage m = new LicenseDataMessage(message.Payload, message.PayloadLen);
                     _licenseData = m;
