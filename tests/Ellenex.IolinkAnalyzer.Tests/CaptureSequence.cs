@@ -15,7 +15,11 @@ namespace Ellenex.IolinkAnalyzer.Tests
     {
         public static readonly string FramesFile = Path.Combine(AppContext.BaseDirectory, "standin-frames.txt");
 
-        public static readonly string[] Lines = File.ReadAllLines(FramesFile).Where(l => l.Length > 0 && !l.StartsWith("#")).ToArray();
+        public static readonly string[] Lines = ReadLines(FramesFile);
+
+        /// <summary>The frame lines of a frames file: blank lines and '#' comments are skipped.</summary>
+        public static string[] ReadLines(string file) =>
+            File.ReadAllLines(file).Where(l => l.Length > 0 && !l.StartsWith("#")).ToArray();
 
         public static IolinkRawFrame Raw(string line, ulong timestamp = 0)
         {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Serialization;
-using Ellenex.IodGenerator;
 using Ellenex.Iodd.Utils;
 using Ellenex.XMLObjectFile;
 
@@ -380,7 +379,7 @@ namespace Ellenex.Iodd
         {
             SimpleDatatypeT datatype = ResolveArrayFieldType(array);
             int recordItemBitLength = GetSimpleDatatypeBitLength(datatype);
-            int bitOffset = array.count - arrayIndex - 1;
+            int bitOffset = (array.count - arrayIndex - 1) * recordItemBitLength;
             return CopyBits(bytes, bitOffset, recordItemBitLength);
         }
 

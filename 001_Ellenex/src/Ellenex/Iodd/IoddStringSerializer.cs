@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using Ellenex.Util;
 using Ellenex.Iodd.Utils;
-using static Ellenex.IolinkAnalyzer.IolinkMessage;
 using Ellenex.IolinkAnalyzer;
 using System.Buffers.Binary;
 
@@ -805,8 +804,8 @@ namespace Ellenex.Iodd
                     if (data.Length >= 11)
                     {
                         ret += " Scale=";
-                        // The scale byte is printed unsigned, with no sign or exponent applied.
-                        ret += String.Format("{0}", data[10]);
+                        // The scale byte is a signed 8-bit exponent, e.g. 0xFE gives -2.
+                        ret += String.Format("{0}", (sbyte)data[10]);
                     }
                 }
                 else if (subindex == 1)
@@ -838,7 +837,7 @@ namespace Ellenex.Iodd
                     ret += "Scale=";
                     if (data.Length >= 1)
                     {
-                        ret += String.Format("{0}", data[0]);
+                        ret += String.Format("{0}", (sbyte)data[0]);
                     }
                 }
                 else
