@@ -67,8 +67,8 @@ namespace Ellenex.IolinkAnalyzer
 
     public AnalyzerAppLogic()
     {
-      // The timer is created stopped; only loadFile starts it. Application.Current must exist when
-      // this class is constructed.
+      // The timer is created stopped; loadFile and startCapture start it. Application.Current must
+      // exist when this class is constructed.
       _updateTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(1000), DispatcherPriority.Normal, timer_Tick, Application.Current.Dispatcher);
 
       ParserSettingsGui = new IolinkParserSettings() { Mode = ParserMode.AUTO };
@@ -194,6 +194,7 @@ namespace Ellenex.IolinkAnalyzer
     {
       _logger.Info("  Start capture [{0}], [{1}]", ParserSettingsGui, CaptureFilterSettings);
       AnalyzingLogic.StartCapture(ParserSettingsGui, CaptureFilterSettings, _licensedSoftwareFeatures);
+      _updateTimer.Start();
       try
       {
         // AnalyzingLogic is set up before the device starts capturing, so the first raw frames
@@ -872,9 +873,8 @@ namespace Ellenex.IolinkAnalyzer
       MessageBoxResult decision = MessageBoxResult.No;
       await Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
       {
-        // The owner window is the second entry of Application.Current.Windows, so that index must
-        // exist when this runs.
-        decision = MessageBox.Show(Application.Current.Windows[1], message, title, MessageBoxButton.YesNo);
+        // The main window owns the prompt.
+        decision = MessageBox.Show(Application.Current.MainWindow, message, title, MessageBoxButton.YesNo);
       }));
       if (decision == MessageBoxResult.No)
       {

@@ -7,15 +7,10 @@ using System.Reflection;
 using System.Security.Permissions;
 using System.Windows;
 
-using Ellenex.IolinkAnalyzer.Controls;
 using Ellenex.IolinkAnalyzer.Gui;
 using Ellenex.Wpf.Collections;
-using Ellenex.Wpf.Tools;
 using System.Runtime.CompilerServices;
 
-using XmlObjectFile.Common.Data;
-using XmlObjectFile.Bitpool;
-using XmlObjectFile.ContentModel.MemberProperties;
 
 using NLog;
 

@@ -2,7 +2,6 @@ using System.ComponentModel;
 
 using System.Runtime.CompilerServices;
 using System.Windows;
-using Prideren.DebugTools;
 
 namespace Ellenex.IolinkAnalyzer
 {
@@ -81,16 +80,16 @@ namespace Ellenex.IolinkAnalyzer
                     switch (_operateState)
                     {
                         case OperateState.STARTUP:
-                            text = "STARTUP" + (_comSpeed != IolinkRawFrame.ComSpeed.UNDEFINED ? " @ " + _comSpeed : "");
+                            text = "STARTUP" + (_comSpeed != IolinkRawFrame.ComSpeed.NONE ? " @ " + _comSpeed : "");
                             break;
                         case OperateState.PRE_OPERATE:
-                            text = "PRE OPERATE" + (_comSpeed != IolinkRawFrame.ComSpeed.UNDEFINED ? " @ " + _comSpeed : "");
+                            text = "PRE OPERATE" + (_comSpeed != IolinkRawFrame.ComSpeed.NONE ? " @ " + _comSpeed : "");
                             break;
                         case OperateState.OPERATE:
-                            text = "OPERATE" + (_comSpeed != IolinkRawFrame.ComSpeed.UNDEFINED ? " @ " + _comSpeed : "");
+                            text = "OPERATE" + (_comSpeed != IolinkRawFrame.ComSpeed.NONE ? " @ " + _comSpeed : "");
                             break;
                         case OperateState.UNKNOWN:
-                            text = "UNKNOWN" + (_comSpeed != IolinkRawFrame.ComSpeed.UNDEFINED ? " @ " + _comSpeed : "");
+                            text = "UNKNOWN" + (_comSpeed != IolinkRawFrame.ComSpeed.NONE ? " @ " + _comSpeed : "");
                             break;
                         case OperateState.WAKEUP:
                             text = "WAKEUP";

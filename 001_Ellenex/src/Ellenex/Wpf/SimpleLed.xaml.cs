@@ -1,3 +1,5 @@
+using System.ComponentModel;
+
 namespace Ellenex.Wpf
 {
     /// <summary>
@@ -21,5 +23,21 @@ namespace Ellenex.Wpf
         /// Represents the Gray state of the LED.
         /// </summary>
         GRAY
+    }
+
+    /// <summary>
+    /// The state of one LED, drawn by SimpleLedControl. SetState may be called from any thread.
+    /// </summary>
+    public class SimpleLed : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public SimpleLedState State { get; private set; } = SimpleLedState.GRAY;
+
+        public void SetState(SimpleLedState state)
+        {
+            State = state;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(State)));
+        }
     }
 }
