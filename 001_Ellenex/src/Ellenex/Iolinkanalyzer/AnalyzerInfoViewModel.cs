@@ -60,7 +60,7 @@ namespace Ellenex.IolinkAnalyzer
         /// <summary>
         /// Precedence is offline first, then stopped, then the parser state. In STARTUP,
         /// PRE_OPERATE, OPERATE and UNKNOWN, " @ " and the ComSpeed member name are appended unless
-        /// the speed is UNDEFINED. WAKEUP and SIO never show a speed.
+        /// the speed is NONE. WAKEUP and SIO never show a speed.
         /// </summary>
         public string DetectState
         {
