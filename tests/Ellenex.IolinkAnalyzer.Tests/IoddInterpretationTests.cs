@@ -83,5 +83,13 @@ namespace Ellenex.IolinkAnalyzer.Tests
             Assert.Equal("MDC1Descr[Scale=-2]", serializer.GetSubIndexHumanReadable(new byte[] { 0xFE }, 0x4080, 4));
             Assert.EndsWith("UnitCode=m Scale=-2]", serializer.GetIndexHumanReadable(descriptor, 0x4080));
         }
+
+        [Fact]
+        public void DataStorageIndexListShowsEachEntry()
+        {
+            IoddStringSerializer serializer = new IoddStringSerializer(_interpreter);
+
+            Assert.EndsWith("DS Index List=[64.1,]", serializer.GetSubIndexHumanReadable(new byte[] { 0x00, 0x40, 0x01 }, 3, 5));
+        }
     }
 }

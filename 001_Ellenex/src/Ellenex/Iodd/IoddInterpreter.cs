@@ -109,10 +109,11 @@ namespace Ellenex.Iodd
         public DatatypeT GetSubindexType(VariableT variable, int subindex)
         {
             DatatypeT type = null;
+            DatatypeT variableType = ResolveDataType(variable);
 
-            if (variable.Item is RecordT)
+            if (variableType is RecordT)
             {
-                var recordItemType = Array.Find(((RecordT)variable.Item).RecordItem, x => x.subindex == subindex);
+                var recordItemType = Array.Find(((RecordT)variableType).RecordItem, x => x.subindex == subindex);
 
                 if(recordItemType != null)
                 {
@@ -132,7 +133,7 @@ namespace Ellenex.Iodd
             }
             else
             {
-                type = (DatatypeT)variable.Item;
+                type = variableType;
             }
 
             return type;
@@ -171,9 +172,9 @@ namespace Ellenex.Iodd
             {
                 retval = "Master Command";
             }
-            else if (variable.Item is RecordT)
+            else if (ResolveDataType(variable) is RecordT record)
             {
-                var recordItem = ((RecordT)variable.Item).RecordItem.FirstOrDefault(x => x.subindex == subindex);
+                var recordItem = record.RecordItem.FirstOrDefault(x => x.subindex == subindex);
 
                 if(recordItem != null)
                 {
@@ -467,15 +468,20 @@ namespace Ellenex.Iodd
         /// <returns>Text or Null</returns>
         public string GetTextFromRef(TextRefT textRef)
         {
-            TextDefinitionT item = Array.Find(_stdDefinitions.ExternalTextCollection.PrimaryLanguage.Items, x => x.id == textRef.textId);
+            TextDefinitionT item = null;
+            if (Iodd != null)
+            {
+                item = Array.Find(Iodd.ExternalTextCollection.PrimaryLanguage.Items, x => x.id == textRef.textId);
+            }
+
             if (item == null)
             {
                 item = Array.Find(_additionalStdDefinitions.ExternalTextCollection.PrimaryLanguage.Items, x => x.id == textRef.textId);
             }
 
-            if (item == null && Iodd != null)
+            if (item == null)
             {
-                item = Array.Find(Iodd.ExternalTextCollection.PrimaryLanguage.Items, x => x.id == textRef.textId);
+                item = Array.Find(_stdDefinitions.ExternalTextCollection.PrimaryLanguage.Items, x => x.id == textRef.textId);
             }
 
             return item?.value;

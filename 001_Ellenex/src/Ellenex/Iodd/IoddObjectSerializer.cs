@@ -22,6 +22,10 @@ namespace Ellenex.Iodd
             {
                 retval.Value = SerializeSimpleDatatype(datatype as SimpleDatatypeT, data);
             }
+            else if (datatype is RecordT)
+            {
+                retval.Value = SerializeRecord(datatype as RecordT, data);
+            }
 
             return retval;
         }
@@ -62,7 +66,7 @@ namespace Ellenex.Iodd
             foreach (var recordItem in record.RecordItem)
             {
                 var recordItemType = _interp.ResolveRecordItemType(recordItem);
-                retval.Items.Add(SerializeDatatype(recordItemType, data));
+                retval.Items.Add(SerializeDatatype(recordItemType, _interp.GetRecordItemBytes(record, recordItem.subindex, data)));
             }
 
             return retval;

@@ -247,9 +247,7 @@ namespace Ellenex.Iodd
             if (subindexDataType is RecordT)
             {
                 byte[] subindexBytes = _interp.GetRecordItemBytes((RecordT)subindexDataType, subindex, data);
-                // The record type is passed through an "as ArrayT" cast here, which yields null
-                // for a record.
-                SimpleDatatypeT recordItemDt = _interp.ResolveArrayFieldType(subindexDataType as ArrayT);
+                SimpleDatatypeT recordItemDt = _interp.ResolveRecordItemType(Array.Find(((RecordT)subindexDataType).RecordItem, x => x.subindex == subindex));
                 ret = serializeValue(recordItemDt, subindexBytes);
             }
             // IF the return type is an array, get array field
@@ -1168,8 +1166,9 @@ namespace Ellenex.Iodd
             {
                 ret += "FSP_VerifyRecord=[";
                 // Requires exactly 23 bytes, i.e. the sum of the big-endian fields read below; any
-                // other length is reported in the text.
-                if (data.Length == 23)
+                // other length is reported in the text, and a transfer without data shows only the
+                // label.
+                if (data?.Length == 23)
                 {
                     ret += String.Format("Authenticity1=0x{0:X08}, ", BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan<byte>(0)));
                     ret += String.Format("Authenticity2=0x{0:X08}, ", BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan<byte>(4)));
@@ -1182,7 +1181,7 @@ namespace Ellenex.Iodd
                     ret += String.Format("TechParCRC=0x{0:X08}, ", BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan<byte>(17)));
                     ret += String.Format("IO_ProtParCRC=0x{0:X04}", BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan<byte>(21)));
                 }
-                else
+                else if (data != null)
                 {
                     ret += "PARSING ERROR (length != 23)";
                 }

@@ -56,8 +56,10 @@ namespace Ellenex.Iodd.Utils
         public static uint ParseUInteger(int bitLength, byte[] bytes)
         {
             uint ret;
-            byte[] convBytes = new byte[bytes.Length];
-            Array.Copy(bytes, convBytes, bytes.Length);
+            // The copy is padded with leading zeros to at least 4 bytes, so a 3-byte value can be
+            // read as 4 bytes.
+            byte[] convBytes = new byte[Math.Max(bytes.Length, 4)];
+            Array.Copy(bytes, 0, convBytes, convBytes.Length - bytes.Length, bytes.Length);
             Array.Reverse(convBytes);
             // Width is ceil(bitLength / 8): up to 1 byte uses the first byte, up to 2 and 4 use
             // the reversed copy, more than 32 bits throws.
@@ -97,13 +99,13 @@ namespace Ellenex.Iodd.Utils
         public static int ParseInteger(IntegerT dataType, byte[] bytes)
         {
             int ret;
-            byte[] convBytes = new byte[bytes.Length];
-            Array.Copy(bytes, convBytes, bytes.Length);
+            byte[] convBytes = new byte[Math.Max(bytes.Length, 4)];
+            Array.Copy(bytes, 0, convBytes, convBytes.Length - bytes.Length, bytes.Length);
             Array.Reverse(convBytes);
             if (Math.Ceiling(dataType.bitLength / 8.0) <= 1)
             {
-                // A single byte is cast to sbyte so values of 0x80 and up are negative; no sign
-                // extension is done for widths that are not whole bytes.
+                // A single byte is cast to sbyte so values of 0x80 and up are negative; widths that
+                // are not whole bytes are sign extended below.
                 ret = (sbyte)bytes[0];
             }
             else if (Math.Ceiling(dataType.bitLength / 8.0) <= 2)
@@ -119,6 +121,8 @@ namespace Ellenex.Iodd.Utils
                 throw new NotSupportedException(String.Format("Bit length {0} is not supported in ParseIntDatatype", dataType.bitLength));
             }
 
+            // The top bit of the bitLength-bit value is the sign, e.g. 0x800000 of 24 bits is -8388608.
+            ret = (ret << (32 - dataType.bitLength)) >> (32 - dataType.bitLength);
             return ret;
         }
 
@@ -169,9 +173,8 @@ namespace Ellenex.Iodd.Utils
             List<Tuple<int,int>> ret = new List<Tuple<int, int>>();
             for (int i = 0; i < data.Length; i += 3)
             {
-                // This takes an entry only if a byte exists beyond the 3-byte triple, so the last
-                // complete triple is always dropped, e.g. 6 bytes give one entry.
-                if (data.Length > i + 3)
+                // Only complete triples are read, so for a 7-byte input the last byte is ignored.
+                if (data.Length > i + 2)
                 {
                     int indexNumber = (int)BitConverter.ToUInt16(new byte[] { data[i + 1], data[i] }, 0);
                     int dsVersion = data[i + 2];
