@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -114,6 +116,77 @@ namespace Ellenex.IolinkAnalyzer.Tests
             Assert.Equal(OperateState.UNKNOWN, parser.OperateState);
             Assert.True(parser.IsWaitingForWakeup);
             Assert.Null(lost);
+        }
+
+        [Fact]
+        public void OperateCommandNeedsItsChecksumAndARestartTakesTheNewLengths()
+        {
+            IolinkParser parser = new IolinkParser();
+            foreach (string line in CaptureSequence.Lines.Take(8))
+            {
+                parser.ParseRawFrame(CaptureSequence.Raw(line), out _);
+            }
+            // The OPERATE command with a wrong master checksum.
+            parser.ParseRawFrame(CaptureSequence.Raw("02 20 5F 99 00 2D"), out _);
+            Assert.Equal(OperateState.PRE_OPERATE, parser.OperateState);
+
+            IolinkParserSettings manual = new IolinkParserSettings { Mode = ParserMode.MANUAL };
+            manual.FrameParserSettings.PDInLenOperate = 4;
+            parser.RestartParsing(manual);
+            parser.RestartParsing(new IolinkParserSettings());
+            Assert.Equal(2, parser.CurrentPDInLenOperate);
+        }
+
+        [Fact]
+        public void Type1FrameAfterAFailedWakeupKeepsItsOwnHeader()
+        {
+            IolinkParser parser = new IolinkParser();
+            parser.ParseRawFrame(CaptureSequence.Raw("40 01"), out _);
+            parser.ParseRawFrame(CaptureSequence.Raw("06 A2 00"), out _);
+            parser.ParseRawFrame(CaptureSequence.Raw("02 F0 75 00 00 2D"), out Frame frame);
+
+            Assert.Equal(MSequenceType.TYPE_1, frame.MSequenceType);
+            Assert.Equal(0x35u, frame.MasterChecksum);
+        }
+
+        [Fact]
+        public void PageTwoIsIndexOneAndAnAbortIsOneIsdu()
+        {
+            IolinkParser parser = new IolinkParser();
+            List<Frame> frames = parseAfterOperate(parser, "02 B0 92 55 11 22 12 34 3A", "02 7F A2 55 00 00 12 34 3A");
+
+            parser.ProcessFrame(frames[0], out _, out _, out IList<IolinkTransfer> transfers);
+            IolinkTransfer page2 = Assert.Single(transfers);
+            Assert.Equal(1, page2.Index);
+            Assert.Equal(1, page2.Subindex);
+
+            parser.ProcessFrame(frames[1], out _, out IList<Isdu> isdus, out _);
+            Assert.Equal(Isdu.IsduType.ABORT, Assert.Single(isdus).Type);
+        }
+
+        [Fact]
+        public void SafetyFramesFollowTheConfigurationUntilAManualRestart()
+        {
+            string[] lines = CaptureSequence.ReadLines(Path.Combine(AppContext.BaseDirectory, "safety-frames.txt"));
+            IolinkParser parser = new IolinkParser();
+            IolinkSafetyFrame safetyFrame = null;
+            foreach (string line in lines)
+            {
+                parser.ParseRawFrame(CaptureSequence.Raw(line), out Frame frame);
+                parser.ProcessFrame(frame, out _, out _, out _, out safetyFrame);
+            }
+            Assert.Equal(FspProtMode.CRC16, safetyFrame.ProtMode);
+            Assert.Equal(safetyFrame.InCrcCalc, safetyFrame.InCrc);
+
+            // A manual restart starts without the safety state of the capture before.
+            IolinkParserSettings manual = new IolinkParserSettings { Mode = ParserMode.MANUAL };
+            manual.FrameParserSettings.PDInLenOperate = 4;
+            manual.FrameParserSettings.ODLenOperate = 32;
+            parser.RestartParsing(manual);
+            parser.ParseRawFrame(CaptureSequence.Raw(lines.Last()), out Frame again);
+            parser.ProcessFrame(again, out _, out _, out _, out safetyFrame);
+            Assert.True(again.IsMasterAndDeviceChecksumCorrect);
+            Assert.Null(safetyFrame);
         }
 
         [Fact]

@@ -114,8 +114,7 @@ namespace Ellenex.IolinkAnalyzer {
 
     internal bool IsOperateCmd {
       get {
-        // Unlike the other command checks this one does not require a correct master checksum.
-        return (AccessType == AccessType.ACCESS_WRITE && ComChannel == ComChannel.PAGE
+        return (IsMasterChecksumCorrect && AccessType == AccessType.ACCESS_WRITE && ComChannel == ComChannel.PAGE
           && Address == 0 && OnRequestData[0] == 0x99);
       }
     }

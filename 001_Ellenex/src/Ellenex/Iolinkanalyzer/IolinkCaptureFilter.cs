@@ -112,14 +112,14 @@ namespace Ellenex.IolinkAnalyzer
 
                 // The last process data is updated for every non-null frame, kept or not, so a
                 // change is always measured against the previous valid frame rather than the
-                // previous kept one.
-                if (frame.IsMasterChecksumCorrect)
+                // previous kept one. Frames without process data leave it as it was.
+                if (frame.IsMasterChecksumCorrect && frame.ProcessDataOutLen > 0)
                 {
                     _lastPdOut = new byte[frame.ProcessDataOutLen];
                     Array.Copy(frame.ProcessDataOut, _lastPdOut, frame.ProcessDataOutLen);
                 }
 
-                if (frame.IsDeviceChecksumCorrect)
+                if (frame.IsDeviceChecksumCorrect && frame.ProcessDataInLen > 0)
                 {
                     _lastPdIn = new byte[frame.ProcessDataInLen];
                     Array.Copy(frame.ProcessDataIn, _lastPdIn, frame.ProcessDataInLen);

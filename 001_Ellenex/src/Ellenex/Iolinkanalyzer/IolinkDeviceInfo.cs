@@ -469,12 +469,16 @@ namespace Ellenex.IolinkAnalyzer
                 }
                 else if (frame.Address == 0x09 && frame.AccessType == AccessType.ACCESS_READ)
                 {
-                    // Device ID byte 1 fills bits 23-16 and is only stored here. Publishing
-                    // happens when byte 2 or byte 3 is read with all three flags set. Example:
-                    // 0x12, 0x34, 0x56 gives 0x123456.
+                    // Device ID byte 1 fills bits 23-16. Like the other two bytes it is published
+                    // once all three have been read, in any order. Example: 0x12, 0x34, 0x56 gives
+                    // 0x123456.
                     _deviceId &= ~0x00FF0000;    //Clear upper byte
                     _deviceId |= frame.OnRequestData[0] << 16;  //Set upper byte
                     _isDeviceId1Set = true;
+                    if (_isDeviceId1Set && _isDeviceId2Set && _isDeviceId3Set)
+                    {
+                        DeviceId.SetValueByCom(_deviceId);
+                    }
                 }
                 else if (frame.Address == 0x09 && frame.AccessType == AccessType.ACCESS_WRITE)
                 {

@@ -83,8 +83,7 @@ namespace Ellenex.IolinkAnalyzer {
               pdInLength = 0;
               odLength = 1;
             } else if (master.MSequenceType == MSequenceType.TYPE_1) {
-              // In Type 1 with unknown state all lengths stay 0, so a further byte moves no state
-              // and the loop ends returning a frame that never set an ID.
+              // In Type 1 with unknown state all lengths stay 0, so the next byte is the CKS.
               if (operateState == OperateState.UNKNOWN) {
                 // Nothing to send or receive
               } else if (operateState == OperateState.PRE_OPERATE) {
@@ -167,6 +166,10 @@ namespace Ellenex.IolinkAnalyzer {
                 // MC and CKT included: length is i + 1.
                 master.MasterChecksumCalculated = calcChecksum(master.RawBytes, 0, i + 1, true);
                 state = ParseState.PD_IN;
+              } else {
+                // No PD and no OD: the device part is the CKS alone.
+                master.MasterChecksumCalculated = calcChecksum(master.RawBytes, 0, i + 1, true);
+                state = ParseState.CKS;
               }
             }
             break;

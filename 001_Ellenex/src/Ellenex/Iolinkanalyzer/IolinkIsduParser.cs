@@ -117,12 +117,18 @@ namespace Ellenex.IolinkAnalyzer
                                 this.currentIsdu.StartFrame = frame;
                                 this.currentIsdu.EndFrameId = frame.Id;
                                 this.currentIsdu.Type = Isdu.IsduType.ABORT;
-                                this.currentIsdu.RawData = frame.RawBytes;
+                                this.currentIsdu.RawData = frame.OnRequestData;
                                 this.currentIsdu.IsduLength = (int)frame.OnRequestDataLen;
                                 this.currentIsdu.Id = _uniqueIsduIdCounter++;
                                 isdus.Add(this.currentIsdu);
 
                                 this.currentIsdu = null;
+
+                                // As below, the abort frame's bytes do not start a new ISDU.
+                                if (lastByte)
+                                    continue;
+                                else
+                                    state = parserState.WAIT_FOR_END_OF_FRAME;
                             }
                             // Can't cover case that device was outputting PD and OD while master had sent wupck.
                             // No idea how that could happen in normal circumstances but a more complex state machine should chekc isdutrans subcommand

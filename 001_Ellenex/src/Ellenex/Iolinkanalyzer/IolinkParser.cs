@@ -86,6 +86,7 @@ namespace Ellenex.IolinkAnalyzer
                     settings.FrameParserSettings.PDOutLenOperate,
                     settings.FrameParserSettings.ODLenOperate,
                     settings.FrameParserSettings.ODLenPreOperate);
+                this.SafetyTracker.RestartTracking(FsPdDetectionMode.MANUAL, 0, 0);
                 IsWaitingForWakeup = false;
             }
         }

@@ -22,8 +22,8 @@ namespace Ellenex.IolinkAnalyzer
         private FsDetectionState State { get; set; }
 
         /// <summary>
-        /// In manual mode only FS data lengths are set; safety PDU lengths keep their previous
-        /// values.
+        /// In manual mode the FS data lengths are set here; the safety PDU lengths follow from them
+        /// once a configuration write names the CRC mode.
         /// </summary>
         public void RestartTracking(FsPdDetectionMode fsPdDetectMode, int fsPdOutLen = 0, int fsPdInLen = 0)
         {
@@ -85,6 +85,15 @@ namespace Ellenex.IolinkAnalyzer
                     else
                     {
                         this.ProtMode = FspProtMode.UNKNOWN;
+                    }
+
+                    if (this.State == FsDetectionState.SAFETY_CONFIGURED && this._mode == FsPdDetectionMode.MANUAL)
+                    {
+                        // FS data plus port number, control byte and the 2 or 4 byte CRC; a
+                        // direction without FS data carries no safety PDU.
+                        int overhead = this.ProtMode == FspProtMode.CRC32 ? 6 : 4;
+                        this.SafetyPDUOutLen = this.FsPdOutLen > 0 ? this.FsPdOutLen + overhead : 0;
+                        this.SafetyPDUInLen = this.FsPdInLen > 0 ? this.FsPdInLen + overhead : 0;
                     }
                 }
             }

@@ -249,7 +249,7 @@ namespace Ellenex.IolinkAnalyzer
                 {
                     transfer.Index = 1;
                 }
-                transfer.Subindex = frame.Address + 1;
+                transfer.Subindex = (frame.Address & 0x0F) + 1;
 
                 // Other access types leave the type at its default value.
                 switch (frame.AccessType)

@@ -71,14 +71,12 @@ namespace Ellenex.IolinkAnalyzer
         /// </summary>
         public void RestartTracking(bool autoMode = true, OperateState initialOpState = Ellenex.IolinkAnalyzer.OperateState.STARTUP, int pdInLenOperate = 2, int pdOutLenOperate = 0,int odLenOperate=1, int odLenPreOperate = 1)
         {
-            // Runs before the settings are stored, so it restores the previous settings. The
-            // manual branch then sets the new lengths itself; in auto mode the new settings only
-            // take effect at the next reset.
-            resetTracking();
             _pdInLenSetting = pdInLenOperate;
             _pdOutLenSetting = pdOutLenOperate;
             _odLenOpSettings = odLenOperate;
             _odLenPreopSetting = odLenPreOperate;
+            // Runs after the settings are stored, so the lengths start at the new settings.
+            resetTracking();
 
 
             if (autoMode == true)

@@ -36,9 +36,9 @@ namespace Ellenex.IolinkAnalyzer
             }
             else if (sizeConstByte == false)
             {
-                // In bit mode the code is the bit count; up to 7 bits fit in one byte and 8 or
+                // In bit mode the code is the bit count; up to 8 bits fit in one byte and 9 or
                 // more need two.
-                if (sizeInfo <= 7)
+                if (sizeInfo <= 8)
                 {
                     byteSize = 1;
                 }
