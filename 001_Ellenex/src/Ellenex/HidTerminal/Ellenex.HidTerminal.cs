@@ -131,7 +131,7 @@ namespace Ellenex.HidTerminal
                 if (result)
                 {
                     _logger.Info("Opening the device in exclusive mode...");
-                    _hidDev.OpenDevice(HidLibrary.DeviceMode.NonOverlapped, HidLibrary.DeviceMode.NonOverlapped, HidLibrary.ShareMode.ShareRead | HidLibrary.ShareMode.ShareWrite);
+                    _hidDev.OpenDevice(HidLibrary.DeviceMode.NonOverlapped, HidLibrary.DeviceMode.NonOverlapped, HidLibrary.ShareMode.Exclusive);
                     if (!_hidDev.IsOpen)
                     {
                         _logger.Warn("... could NOT open device in exclusive mode. Trying shared mode ...");
@@ -288,7 +288,10 @@ namespace Ellenex.HidTerminal
         {
             if (_connectionState == ConnectionState.OPEN)
             {
-                _inQueue.Clear();
+                lock (_inQueueLock)
+                {
+                    _inQueue.Clear();
+                }
             }
         }
 

@@ -246,8 +246,10 @@ namespace Ellenex.IolinkAnalyzer
         AppViewModel.BusyTitle = "Loading file...";
         AppViewModel.IsBusy = true;
         AppViewModel.BusyMessage = "Opening " + Path.GetFileName(filename) + " ...";
-        _fileMg = new FileManager();
-        await _fileMg.LoadCaptureFileAsync(filename);
+        // The loaded file is replaced only once the new one has been read.
+        FileManager fileMg = new FileManager();
+        await fileMg.LoadCaptureFileAsync(filename);
+        _fileMg = fileMg;
         IolinkParserSettings parserSettings = _fileMg.GetSettings();
 
         AppViewModel.BusyMessage = "Parsing " + Path.GetFileName(filename) + " ...";
@@ -269,12 +271,12 @@ namespace Ellenex.IolinkAnalyzer
         AnalyzingLogic.VisibleSafetyFrames.Update();
 
         AppViewModel.UpdateState();
-        _updateTimer.Start();
       }
       finally
       {
-        // Always clears the busy overlay. If an exception occurred, the timer stays stopped and
-        // the exception still propagates to the caller.
+        // Always clears the busy overlay and restarts the refresh. If an exception occurred, it
+        // still propagates to the caller.
+        _updateTimer.Start();
         AppViewModel.IsBusy = false;
       }
     }
@@ -462,8 +464,8 @@ namespace Ellenex.IolinkAnalyzer
                   {
                     try
                     {
-                      // Enumeration is stopped before Connect. Only the catch below restarts it,
-                      // or a later OFFLINE entry.
+                      // Enumeration is stopped before Connect. Only the unknown-label branch and
+                      // the catch below restart it, or a later OFFLINE entry.
                       connectorThreadStop();
                       _analyzerCom.Connect(AppViewModel.AnalyzerDevices[AppViewModel.SelectedDevice]);
                       DeviceInfoMessage devInfo = _analyzerCom.GetDeviceInfo();
@@ -551,6 +553,13 @@ namespace Ellenex.IolinkAnalyzer
                         _analyzerCom.Disconnect(false);
                         stateMachine_DOWNLOADING_entry();
                         State = AppState.DOWNLOADING;
+                      }
+                      else
+                      {
+                        // Neither firmware nor bootloader: stay OFFLINE, as when connecting fails.
+                        _logger.Error("  Unknown firmware label {0}", devInfo.FirmwareLabel);
+                        _analyzerCom.Disconnect(false);
+                        connectorThreadStart();
                       }
                     }
                     catch (Exception ex)
@@ -861,8 +870,8 @@ namespace Ellenex.IolinkAnalyzer
       // "Ellenex.IolinkAnalyzer.IOLINK_ANALYZER_01-17-01.bin". GetManifestResourceStream returns
       // null when no embedded resource has that name.
       string resourceName = string.Format("Ellenex.IolinkAnalyzer.IOLINK_ANALYZER_{0:00}-{1:00}-{2:00}.bin", FIRMWARE_MAJOR, FIRMWARE_MINOR, FIRMWARE_BUILD);
-      Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
       byte[] image;
+      using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
       using (MemoryStream memoryStream = new MemoryStream())
       {
         resource.CopyTo(memoryStream);
@@ -886,16 +895,27 @@ namespace Ellenex.IolinkAnalyzer
         _logger.Info("Donwloading firmware {0:00}-{1:00}-{2:00}.bin to device {3}",
           FIRMWARE_MAJOR, FIRMWARE_MINOR, FIRMWARE_BUILD, AppViewModel.AnalyzerDevices[AppViewModel.SelectedDevice]);
         AppViewModel.IsBusy = true;
-        // Logical block 2 is both written here and booted below; the two numbers must stay the
-        // same.
-        downloader.DownloadBinaryImage(AppViewModel.AnalyzerDevices[AppViewModel.SelectedDevice], 2, image);
-        _logger.Info("Download finished, boot new firmware");
-        _analyzerCom.BootLogicalBlock(2);
-        _analyzerCom.Disconnect(false);
-        // Waits 4 s before returning to OFFLINE, where the OFFLINE entry restarts enumeration.
-        Thread.Sleep(4000);
+        Trigger result = Trigger.DOWNLOAD_COMPLETE;
+        try
+        {
+          // Logical block 2 is both written here and booted below; the two numbers must stay the
+          // same.
+          downloader.DownloadBinaryImage(AppViewModel.AnalyzerDevices[AppViewModel.SelectedDevice], 2, image);
+          _logger.Info("Download finished, boot new firmware");
+          _analyzerCom.BootLogicalBlock(2);
+          _analyzerCom.Disconnect(false);
+          // Waits 4 s before returning to OFFLINE, where the OFFLINE entry restarts enumeration.
+          Thread.Sleep(4000);
+        }
+        catch (Exception e)
+        {
+          // For example the device was unplugged during the transfer.
+          _logger.Error(e, "Firmware download failed!");
+          _analyzerCom.Disconnect(false);
+          result = Trigger.DOWNLOAD_FAILED_OR_DENIED;
+        }
         AppViewModel.IsBusy = false;
-        stateMachine(Trigger.DOWNLOAD_COMPLETE).Wait();
+        stateMachine(result).Wait();
       }
       downloader.StatusUpdate -= downloader_StatusUpdate;
     }

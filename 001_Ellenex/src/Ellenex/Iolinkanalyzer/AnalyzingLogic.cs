@@ -338,6 +338,10 @@ namespace Ellenex.IolinkAnalyzer
                     }
                 }
                 catch (OperationCanceledException) { }
+                catch (Exception e)
+                {
+                    _logger.Warn(e, "Exception processing Frame");
+                }
             }
         }
 

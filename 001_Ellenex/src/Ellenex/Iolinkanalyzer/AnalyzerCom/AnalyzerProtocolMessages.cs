@@ -137,9 +137,8 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
         {
             get
             {
-                // Weights are 65535 and 255, so different versions can map to the same number:
-                // 0.257.0 and 1.0.0 both give 65535.
-                return FirmwareMajor * 65535 + FirmwareMinor * 255 + FirmwareBuild;
+                // One byte each for minor and build, e.g. 1.17.1 gives 0x011101.
+                return FirmwareMajor * 65536 + FirmwareMinor * 256 + FirmwareBuild;
             }
         }
 

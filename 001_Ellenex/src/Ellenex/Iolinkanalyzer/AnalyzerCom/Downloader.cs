@@ -132,6 +132,11 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
                         // it is listed again.
                         Thread.Sleep(4000);
                         deviceInfos = readDeviceInfos();              // Rebuild serial number list with updated information
+                        if (deviceInfos.Count == 0)
+                        {
+                            // The device has not come back as bootloader.
+                            throw new DeviceNotFoundException(serialNr);
+                        }
 
                         // Takes the first listed device on the assumption that only one analyzer
                         // is attached.
@@ -157,8 +162,9 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
                         if (foundDev.Item1 != foundDev.Item2.SerialNumberShortString)
                         {
                             // if serial numbers are not equal, AL (with showed Serial) is currently in operate -> switch to bootloader
+                            // The bootloader's USB serial is not known yet and is searched after the switch.
                             matchingSerialNrIsBootloader = foundDev.Item2.CanDownloadFirmware;
-                            matchingSerialNrBootloader = foundDev.Item1;
+                            matchingSerialNrBootloader = matchingSerialNrIsBootloader ? foundDev.Item1 : "";
                             matchingSerialNr = foundDev.Item1;
                         }
                         else
@@ -185,7 +191,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
 
                         // if serial numbers are not equal, AL (with showed Serial) is currently in operate -> switch to bootloader
                         matchingSerialNrIsBootloader = foundDev.Item2.CanDownloadFirmware;
-                        matchingSerialNrBootloader = foundDev.Item1;
+                        matchingSerialNrBootloader = matchingSerialNrIsBootloader ? foundDev.Item1 : "";
                         matchingSerialNr = foundDev.Item1;
 
                     }

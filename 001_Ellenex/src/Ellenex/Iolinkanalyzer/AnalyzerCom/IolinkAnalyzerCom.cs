@@ -329,7 +329,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
         public DeviceNotFoundException(string serialNr) : base("Device [" + serialNr + "] not found")
         {
         }
-        public DeviceNotFoundException(byte[] serialNr) : base("Device [" + Encoding.Default.GetString(serialNr).Trim('\0') + "] not found")
+        public DeviceNotFoundException(byte[] serialNr) : base("Device [" + Encoding.Unicode.GetString(serialNr).Trim('\0') + "] not found")
         {
         }
     }

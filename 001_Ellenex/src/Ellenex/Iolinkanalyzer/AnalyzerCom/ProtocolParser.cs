@@ -14,8 +14,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
         private byte u8_ESC = 0x1B;
 
         /// <summary>
-        /// Used only by the escaped-byte path; the unescaped path checks against the buffer length
-        /// instead.
+        /// Both payload paths drop a message once its count reaches this.
         /// </summary>
         private int PROTOCOL_MAX_PAYLOAD_LEN = 0xc9;
 
@@ -40,8 +39,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
 
             public byte u8_PayloadLen;
             /// <summary>
-            /// Holds the buffer length; the unescaped payload path stops a message once the count
-            /// reaches it.
+            /// Holds the buffer length.
             /// </summary>
             public uint u8_PayloadBufferLen;
             public byte[] pau8_PayloadBuffer;
@@ -170,6 +168,8 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
                         else if (u8_Byte == u8_STX)
                         {
                             s_ParseData.e_ParseState = e_ParseState_t.e_PARSE_STATE_IDLE;
+                            // The same STX starts the next message.
+                            u32_Prot_ParseByte(u8_Byte);
                         }
 
                         /* End byte, go to idle state. */
@@ -203,7 +203,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
                             { s_ParseData.b_FirstByte = false; }
 
                             /* Failsafe if we read too much data. */
-                            if (s_ParseData.u8_PayloadLen >= s_ParseData.u8_PayloadBufferLen)
+                            if (s_ParseData.u8_PayloadLen >= PROTOCOL_MAX_PAYLOAD_LEN)
                             {
                                 s_ParseData.e_ParseState = e_ParseState_t.e_PARSE_STATE_IDLE;
                             }
@@ -227,6 +227,9 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
                         else
                         { s_ParseData.b_FirstByte = false; }
 
+                        // After one literal byte, parsing goes back to normal payload handling.
+                        s_ParseData.e_ParseState = e_ParseState_t.e_PARSE_STATE_PAYLOAD;
+
                         /* Failsafe if we read too much data. */
                         if (s_ParseData.u8_PayloadLen >= PROTOCOL_MAX_PAYLOAD_LEN)
                         {
@@ -235,8 +238,6 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
 
                         /* Read one byte behind. */
                         s_ParseData.u8_PreviousByte = u8_Byte;
-                        // After one literal byte, parsing goes back to normal payload handling.
-                        s_ParseData.e_ParseState = e_ParseState_t.e_PARSE_STATE_PAYLOAD;
                         break;
                     }
 

@@ -9,7 +9,7 @@ namespace Ellenex.IolinkAnalyzer.Gui
         #region Fields
         private DispatcherTimer _timer;
 
-        private int _intervalMilliseconds;
+        private int _intervalMilliseconds = 1000;
         #endregion
 
         public int IntervalMilliseconds
@@ -27,7 +27,7 @@ namespace Ellenex.IolinkAnalyzer.Gui
 
         public IntervalBatchingObservableCollection() : base(true)
         {
-            _timer = new DispatcherTimer(TimeSpan.FromMilliseconds(1000),
+            _timer = new DispatcherTimer(TimeSpan.FromMilliseconds(_intervalMilliseconds),
                                          DispatcherPriority.Normal,
                                          timer_Tick,
                                          Application.Current.Dispatcher);

@@ -56,6 +56,9 @@ namespace Ellenex.IolinkAnalyzer.Gui
         /// </summary>
         private static void attachedCollectionChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            // A binding source that becomes null leaves nothing to watch.
+            if (e.NewValue == null)
+                return;
             ((BatchingObservCollection<TransferListItemViewModel>)e.NewValue).CollectionChanged +=
                  new NotifyCollectionChangedEventHandler((o, e2) =>
                  {

@@ -53,6 +53,9 @@ namespace Ellenex.IolinkAnalyzer.Gui
         /// </summary>
         private static void attachedCollectionChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            // A binding source that becomes null leaves nothing to watch.
+            if (e.NewValue == null)
+                return;
             ((BatchingObservCollection<FrameViewModel>)e.NewValue).CollectionChanged += delegate (object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e2)
             {
                 ListView grid = (d as FramesListView).lvFramesList;
