@@ -19,9 +19,10 @@ namespace Ellenex.XMLObjectFile
 		/// <param name="filename">The file name to read.</param>
 		public static T ReadXml<T>(string filename)
 		{
-			FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
-			T xJointMapping = ReadXml<T>(fs);
-			fs.Close();
+			T xJointMapping;
+			using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read)) {
+				xJointMapping = ReadXml<T>(fs);
+			}
 			return xJointMapping;
 		}
 		/// <summary>
@@ -53,9 +54,10 @@ namespace Ellenex.XMLObjectFile
 
 		public static T ReadCompressedXml<T>(string filename)
 		{
-			FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
-			T xJointMapping = ReadCompressedXml<T>(fs);
-			fs.Close();
+			T xJointMapping;
+			using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read)) {
+				xJointMapping = ReadCompressedXml<T>(fs);
+			}
 			return xJointMapping;
 		}
 
@@ -72,9 +74,9 @@ namespace Ellenex.XMLObjectFile
 		public static void WriteXml<T>(T t, string filename, XmlSerializerNamespaces namespaces, bool omitXmlDeclaration)
 		{
 			// FileMode.Create overwrites an existing file, cutting it to zero length first.
-			FileStream outFile = new FileStream(filename, FileMode.Create);
-			WriteXml<T> (outFile, t, namespaces, omitXmlDeclaration);
-			outFile.Close();
+			using (FileStream outFile = new FileStream(filename, FileMode.Create)) {
+				WriteXml<T> (outFile, t, namespaces, omitXmlDeclaration);
+			}
 		}
 		/// <summary>
 		/// Write this object to an xml file. This writes only the values.
@@ -82,9 +84,9 @@ namespace Ellenex.XMLObjectFile
 		/// <param name="filename">The file name.</param>
 		public static void WriteXml<T>(T t, string filename)
 		{
-			FileStream outFile = new FileStream(filename, FileMode.Create);
-			WriteXml<T> (outFile, t, null, false);
-			outFile.Close();
+			using (FileStream outFile = new FileStream(filename, FileMode.Create)) {
+				WriteXml<T> (outFile, t, null, false);
+			}
 		}
 		/// <summary>
 		/// Write XML serialization to a stream.
@@ -131,16 +133,12 @@ namespace Ellenex.XMLObjectFile
 
 		public static void WriteCompressedXml<T>(T t, string filename)
 		{
-			FileStream outFile = new FileStream(filename, FileMode.Create);
-			GZipStream compressed = new GZipStream(outFile, CompressionLevel.Optimal);
-
-			WriteXml<T> (compressed, t, null, false);
-
-			// The gzip stream must be closed before the file so its remaining data and footer
-			// reach the file. Closing it also closes outFile by default, so the next line is a
-			// repeated close.
-			compressed.Close();
-			outFile.Close();
+			// The gzip stream is disposed before the file so its remaining data and footer reach
+			// the file.
+			using (FileStream outFile = new FileStream(filename, FileMode.Create))
+			using (GZipStream compressed = new GZipStream(outFile, CompressionLevel.Optimal)) {
+				WriteXml<T> (compressed, t, null, false);
+			}
 		}
 	}
 }
