@@ -22,13 +22,13 @@ namespace Ellenex.Iodd
         /// </summary>
         public Dictionary<byte, string> MasterCommandTexts = new Dictionary<byte, string>()
         {
-            {90,"Fallback"},
-            {149, "MasterIdent"},
-            {150, "DeviceIdent"},
-            {151, "DeviceStartup"},
-            {152, " ProcessDataOutputOperate"},
-            {153, " DeviceOperate"},
-            {154, " DevicePreoperate"},
+            {(byte)MasterCommand.FALLBACK, "Fallback"},
+            {(byte)MasterCommand.MASTER_IDENT, "MasterIdent"},
+            {(byte)MasterCommand.DEVICE_IDENT, "DeviceIdent"},
+            {(byte)MasterCommand.DEVICE_STARTUP, "DeviceStartup"},
+            {(byte)MasterCommand.PROCESS_DATA_OUTPUT_OPERATE, " ProcessDataOutputOperate"},
+            {(byte)MasterCommand.DEVICE_OPERATE, " DeviceOperate"},
+            {(byte)MasterCommand.DEVICE_PREOPERATE, " DevicePreoperate"},
         };
 
         /// <summary>

@@ -115,21 +115,21 @@ namespace Ellenex.IolinkAnalyzer {
     internal bool IsOperateCmd {
       get {
         return (IsMasterChecksumCorrect && AccessType == AccessType.ACCESS_WRITE && ComChannel == ComChannel.PAGE
-          && Address == 0 && OnRequestData[0] == 0x99);
+          && Address == 0 && OnRequestData[0] == (byte)MasterCommand.DEVICE_OPERATE);
       }
     }
 
     internal bool IsPreOperateCmd {
       get {
         return (IsMasterChecksumCorrect && AccessType == AccessType.ACCESS_WRITE && ComChannel == ComChannel.PAGE
-          && Address == 0 && OnRequestData[0] == 0x9A);
+          && Address == 0 && OnRequestData[0] == (byte)MasterCommand.DEVICE_PREOPERATE);
       }
     }
 
     internal bool IsFallbackCmd {
       get {
         return (IsMasterChecksumCorrect && AccessType == AccessType.ACCESS_WRITE && ComChannel == ComChannel.PAGE
-          && Address == 0 && OnRequestData[0] == 0x5A);
+          && Address == 0 && OnRequestData[0] == (byte)MasterCommand.FALLBACK);
       }
     }
 

@@ -282,7 +282,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
             var buffer = new List<byte>();
             this.SendStartMessage(buffer);
             this.SendByteEscapedWithChecksum(buffer, 0);
-            this.SendByteEscapedWithChecksum(buffer, 0x80); //Command entry
+            this.SendByteEscapedWithChecksum(buffer, (byte)MsgId.DOWNLOAD_START); //Command entry
             this.SendByteEscapedWithChecksum(buffer, (byte)BlockNr);
             this.SendChecksum(buffer);
             this.SendEndMessage(buffer);
@@ -301,7 +301,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
             var buffer = new List<byte>();
             this.SendStartMessage(buffer);
             this.SendByteEscapedWithChecksum(buffer, 0);
-            this.SendByteEscapedWithChecksum(buffer, 0xA0); //Command entry
+            this.SendByteEscapedWithChecksum(buffer, (byte)MsgId.DOWNLOAD_FINISHED); //Command entry
             this.SendChecksum(buffer);
             this.SendEndMessage(buffer);
             return buffer.ToArray();
@@ -319,7 +319,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
             var buffer = new List<byte>();
             this.SendStartMessage(buffer);
             this.SendByteEscapedWithChecksum(buffer, 0);
-            this.SendByteEscapedWithChecksum(buffer, 0xE1); //Command entry
+            this.SendByteEscapedWithChecksum(buffer, (byte)MsgId.RESET); //Command entry
             this.SendChecksum(buffer);
             this.SendEndMessage(buffer);
             return buffer.ToArray();
@@ -337,7 +337,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
             var buffer = new List<byte>();
             this.SendStartMessage(buffer);
             this.SendByteEscapedWithChecksum(buffer, 0);
-            this.SendByteEscapedWithChecksum(buffer, 0xE5); //Command entry
+            this.SendByteEscapedWithChecksum(buffer, (byte)MsgId.START_BOOTLOADER); //Command entry
             this.SendChecksum(buffer);
             this.SendEndMessage(buffer);
             return buffer.ToArray();
@@ -358,7 +358,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
             var buffer = new List<byte>();
             this.SendStartMessage(buffer);
             this.SendByteEscapedWithChecksum(buffer, 0);
-            this.SendByteEscapedWithChecksum(buffer, 0xB0); //Command entry
+            this.SendByteEscapedWithChecksum(buffer, (byte)MsgId.BOOT_LOGICAL_BLOCK); //Command entry
             // Only the low byte of the block number is sent.
             this.SendByteEscapedWithChecksum(buffer, (byte)(_blockNr & 0xFF));
             this.SendChecksum(buffer);
@@ -383,7 +383,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
             var buffer = new List<byte>();
             this.SendStartMessage(buffer);
             this.SendByteEscapedWithChecksum(buffer, 0);
-            this.SendByteEscapedWithChecksum(buffer, 0x90); //Command entry
+            this.SendByteEscapedWithChecksum(buffer, (byte)MsgId.DOWNLOAD_PACKET); //Command entry
             // Address is cast to uint, so a negative int goes out as its two's complement bytes.
             this.SendUint32(buffer, (uint)Address);
             foreach (var b in Data)

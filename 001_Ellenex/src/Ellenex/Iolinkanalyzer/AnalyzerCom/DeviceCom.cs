@@ -249,13 +249,13 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
 
                     // Analyze the message
                     //
-                    if (protocolRawMsg.PayloadLen > 0 && protocolRawMsg.Payload[0] == 0xFE)
+                    if (protocolRawMsg.PayloadLen > 0 && protocolRawMsg.Payload[0] == (byte)MsgId.CONFIRM)
                     {
                         // Positive Acknowledge (without error)
                         _lastErrorCode = 0;
                         _confirmWait.Set();
                     }
-                    else if (protocolRawMsg.PayloadLen > 0 && protocolRawMsg.Payload[0] == 0xFF)
+                    else if (protocolRawMsg.PayloadLen > 0 && protocolRawMsg.Payload[0] == (byte)MsgId.ERROR)
                     {
                         //received Error message
                         _lastErrorCode = protocolRawMsg.Payload[1] + protocolRawMsg.Payload[2] * 256;

@@ -18,7 +18,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
             this.SendStartMessage(buffer);
             this.SendByteEscapedWithChecksum(buffer, 0);
             // 4 is the set-mode command ID; it is written literally, not taken from MsgId.
-            this.SendByteEscapedWithChecksum(buffer, 4);
+            this.SendByteEscapedWithChecksum(buffer, (byte)MsgId.SET_MODE);
             // The SetMode value is sent as a single byte.
             this.SendByteEscapedWithChecksum(buffer, (byte)SetMode);
             this.SendChecksum(buffer);
