@@ -228,7 +228,7 @@ namespace Ellenex.Iodd
                     builder.AppendFormat(" {0}(0x{0:X08})", CRC);
                     break;
                 case TransmissionType.Start:
-                    builder.AppendFormat(" ID={0}", (ushort)BlobId);
+                    builder.AppendFormat(" ID={0}", BlobId);
                     break;
                 default:
                     break;

@@ -566,8 +566,8 @@ namespace Ellenex.Iodd
 
             for (int bitCount = 0; bitCount < bitLength; bitCount++)
             {
-                byte srcBit = (byte)((byte)1 << srcByteIdx);
-                byte copyByte = (byte)((src[srcIdx] & srcBit) != 0 ? (byte)1 << dstByteIdx : 0);
+                byte srcBit = (byte)(1 << srcByteIdx);
+                byte copyByte = (byte)((src[srcIdx] & srcBit) != 0 ? 1 << dstByteIdx : 0);
                 recordItem[dstIdx] = (byte)(recordItem[dstIdx] | copyByte);
                 if (srcByteIdx == 7) // Next byte only when we are at ffirst bit
                     srcIdx -= 1;

@@ -27,7 +27,7 @@ namespace Ellenex.IolinkAnalyzer
             get
             {
                 // 3 digits ms
-                return (float)calcTimeUs() / 1000.0f;
+                return calcTimeUs() / 1000.0f;
             }
             set
             {

@@ -17,7 +17,7 @@ namespace Ellenex.IolinkAnalyzer
         /// Seconds
         /// </summary>
         [System.Xml.Serialization.XmlIgnore]
-        public double StampSeconds => (double)Stamp / 1000000.0;
+        public double StampSeconds => Stamp / 1000000.0;
 
         /// <summary>
         /// Constructor

@@ -103,13 +103,13 @@ namespace Ellenex.IolinkAnalyzer
             // Bytes after the safety PDU are plain process data; with no safety PDU nothing is
             // copied and PDOut stays empty.
             if (safetyPDUOutLen > 0 &&
-                ((long)frame.ProcessDataOutLen) > safetyPDUOutLen)
+                frame.ProcessDataOutLen > safetyPDUOutLen)
             {
                 result.PDOut = outDataArray.AsSpan(safetyPDUOutLen, (int)frame.ProcessDataOutLen - safetyPDUOutLen).ToArray();
             }
 
             if (safetyPDUInLen > 0 &&
-                ((long)frame.ProcessDataInLen) > safetyPDUInLen)
+                frame.ProcessDataInLen > safetyPDUInLen)
             {
                 result.PDIn = inDataArray.AsSpan(safetyPDUInLen, (int)frame.ProcessDataInLen - safetyPDUInLen).ToArray();
             }

@@ -87,7 +87,7 @@ namespace Ellenex.Iodd.Utils
        
         public static uint ParseUInteger(UIntegerT dataType, byte[] bytes)
         {
-            return ParseUInteger((int)dataType.bitLength, bytes);
+            return ParseUInteger(dataType.bitLength, bytes);
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ namespace Ellenex.Iodd.Utils
                 // Only complete pairs are read, so for a 5-byte input the last byte is ignored.
                 if (data.Length > i + 1)
                 {
-                    ret.Add((int)BitConverter.ToUInt16(new byte[] { data[i + 1], data[i] }, 0));
+                    ret.Add(BitConverter.ToUInt16(new byte[] { data[i + 1], data[i] }, 0));
                 }
             }
 
@@ -176,7 +176,7 @@ namespace Ellenex.Iodd.Utils
                 // Only complete triples are read, so for a 7-byte input the last byte is ignored.
                 if (data.Length > i + 2)
                 {
-                    int indexNumber = (int)BitConverter.ToUInt16(new byte[] { data[i + 1], data[i] }, 0);
+                    int indexNumber = BitConverter.ToUInt16(new byte[] { data[i + 1], data[i] }, 0);
                     int dsVersion = data[i + 2];
                     ret.Add(new Tuple<int, int>(indexNumber, dsVersion));
                 }

@@ -232,7 +232,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
                 // When no byte is available it waits 10 ms, so the loop does not spin at full CPU.
                 if (_hidTerminal.ReadByte(out rxByte) > 0)
                 {
-                    protocolRawMsg = protocol.ParseByte((byte)rxByte);
+                    protocolRawMsg = protocol.ParseByte(rxByte);
                 }
                 else
                 {

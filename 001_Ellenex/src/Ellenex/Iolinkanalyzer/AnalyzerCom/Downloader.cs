@@ -95,8 +95,8 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
         {
             // Reports the share of packages done after this one, e.g. package 0 of 3 gives 33 and
             // the last gives 100.
-            return (int)Math.Round(((float)packageNr + 1d)
-                                    / ((float)nrOfPackets) * 100d);
+            return (int)Math.Round((packageNr + 1d)
+                                    / nrOfPackets * 100d);
         }
 
         /// <summary>

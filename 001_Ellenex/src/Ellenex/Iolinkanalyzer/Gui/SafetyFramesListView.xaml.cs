@@ -72,12 +72,12 @@ namespace Ellenex.IolinkAnalyzer.Gui
                          // reached every subscriber, including the list, which then has rows for
                          // the new items.
                          grid.Dispatcher.BeginInvoke(
-                         (Action)(() =>
+                         () =>
                          {
                              // A batched Add can carry several items, and scrolling to the last
                              // one keeps the newest entry visible.
                              grid.ScrollIntoView(e2.NewItems[e2.NewItems.Count - 1]);
-                         })
+                         }
                      );
                      }
                  });

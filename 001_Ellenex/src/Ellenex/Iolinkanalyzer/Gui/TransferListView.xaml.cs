@@ -71,12 +71,12 @@ namespace Ellenex.IolinkAnalyzer.Gui
                          // Deferred through the dispatcher so the list has handled the same Add
                          // and created its rows before ScrollIntoView runs.
                          grid.Dispatcher.BeginInvoke(
-                         (Action)(() =>
+                         () =>
                         {
                             // A single batched Add may contain many transfers, and the last item
                             // is the newest.
                             grid.ScrollIntoView(e2.NewItems[e2.NewItems.Count - 1]);
-                        })
+                        }
                      );
                      }
                  });
