@@ -356,13 +356,11 @@ namespace Ellenex.Iodd
         /// <returns>Bytes with Data and byte alignment. Big endian, Last byte may have some padding bits</returns>
         public byte[] GetRecordItemBytes(RecordT record, int subindex, byte[] recordBytes)
         {
-            UInt16 bitLength = record.bitLength; // Overall bit length of a record
             RecordItemT recordItem = record.RecordItem.FirstOrDefault(x => x.subindex == subindex);
             SimpleDatatypeT datatype = ResolveRecordItemType(recordItem);
 
 
             int recordItemBitLength = GetSimpleDatatypeBitLength(datatype);
-            int offset = recordItem.bitOffset;
 
             return CopyBits(recordBytes, recordItem.bitOffset, recordItemBitLength);
         }

@@ -187,8 +187,7 @@ namespace Ellenex.IolinkAnalyzer
         {
             get
             {
-                var result = "";
-                return result;
+                return "";
             }
         }
 

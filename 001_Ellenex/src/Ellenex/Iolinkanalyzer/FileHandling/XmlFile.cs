@@ -74,9 +74,7 @@ namespace Ellenex.IolinkAnalyzer.FileHandling
         public static void WriteXmlZipped(this CaptureFileXml xml, string outFile)
         {
             XmlSerializer serializer = new XmlSerializer(typeof(CaptureFileXml));
-            string compressedFilePath = outFile;
-
-            using (FileStream compressedFileStream = File.Create(compressedFilePath))
+            using (FileStream compressedFileStream = File.Create(outFile))
             {
                 using (System.IO.Compression.ZipArchive zip = new System.IO.Compression.ZipArchive(compressedFileStream, System.IO.Compression.ZipArchiveMode.Create, false))
                 {
