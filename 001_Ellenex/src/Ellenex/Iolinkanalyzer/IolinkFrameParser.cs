@@ -19,7 +19,7 @@ namespace Ellenex.IolinkAnalyzer {
     public static Frame ParseRawFrame(IolinkRawFrame rawFrame, OperateState operateState, int odLenPreoperate,
       int odLenOperate, int pdInLen, int pdOutLen, bool isLegacyDevice) {
       ParseState state = ParseState.MC;
-      Frame master = new Frame();
+      Frame frame = new Frame();
       int pdInLength = 0;
       int pdOutLength = 0;
       int odLength = 0;
@@ -34,31 +34,31 @@ namespace Ellenex.IolinkAnalyzer {
 
         switch (state) {
           case ParseState.MC:
-            master = new Frame();
-            master.RawFrame = rawFrame;
+            frame = new Frame();
+            frame.RawFrame = rawFrame;
             // Every frame keeps the whole capture, so checksum offsets index from the start of the
             // capture.
-            master.RawBytes = new byte[rawFrame.RawData.Length];
-            master.RawDataLen = (uint)rawFrame.RawData.Length;
-            Array.Copy(rawFrame.RawData, master.RawBytes, rawFrame.RawData.Length);
+            frame.RawBytes = new byte[rawFrame.RawData.Length];
+            frame.RawDataLen = (uint)rawFrame.RawData.Length;
+            Array.Copy(rawFrame.RawData, frame.RawBytes, rawFrame.RawData.Length);
             if ((data & 0b10000000) != 0) {
-              master.AccessType = AccessType.ACCESS_READ;
+              frame.AccessType = AccessType.ACCESS_READ;
             } else {
-              master.AccessType = AccessType.ACCESS_WRITE;
+              frame.AccessType = AccessType.ACCESS_WRITE;
             }
             switch ((data & 0b01100000) >> 5) {
-              case 0: master.ComChannel = ComChannel.PROCESS; break;
-              case 1: master.ComChannel = ComChannel.PAGE; break;
-              case 2: master.ComChannel = ComChannel.DIAGNOSIS; break;
-              case 3: master.ComChannel = ComChannel.ISDU; break;
-              default: master.ComChannel = ComChannel.ILLEGAL; break;
+              case 0: frame.ComChannel = ComChannel.PROCESS; break;
+              case 1: frame.ComChannel = ComChannel.PAGE; break;
+              case 2: frame.ComChannel = ComChannel.DIAGNOSIS; break;
+              case 3: frame.ComChannel = ComChannel.ISDU; break;
+              default: frame.ComChannel = ComChannel.ILLEGAL; break;
             }
-            master.Address = data & 0x1F;
+            frame.Address = data & 0x1F;
 
             // A capture ending after MC has no checksum byte, so both parts are flagged.
             if (isLastByte) {
-              master.ParsingErrorMasterPart = true;
-              master.ParsingErrorDevicePart = true;
+              frame.ParsingErrorMasterPart = true;
+              frame.ParsingErrorDevicePart = true;
               addToList = true;
             } else {
               state = ParseState.CKT;
@@ -66,23 +66,23 @@ namespace Ellenex.IolinkAnalyzer {
             break;
           case ParseState.CKT:
             switch ((data & 0b11000000) >> 6) {
-              case 0: master.MSequenceType = MSequenceType.TYPE_0; break;
-              case 1: master.MSequenceType = MSequenceType.TYPE_1; break;
-              case 2: master.MSequenceType = MSequenceType.TYPE_2; break;
-              default: master.MSequenceType = MSequenceType.TYPE_RESERVED; break;
+              case 0: frame.MSequenceType = MSequenceType.TYPE_0; break;
+              case 1: frame.MSequenceType = MSequenceType.TYPE_1; break;
+              case 2: frame.MSequenceType = MSequenceType.TYPE_2; break;
+              default: frame.MSequenceType = MSequenceType.TYPE_RESERVED; break;
             }
             // Lower 6 bits of CKT are the master checksum; the top 2 carry the M-sequence type.
-            master.MasterChecksum = (uint)(data & 0b00111111);
+            frame.MasterChecksum = (uint)(data & 0b00111111);
 
             odLenCounter = 0;
             pdOutLenCounter = 0;
             pdInLenCounter = 0;
 
-            if (master.MSequenceType == MSequenceType.TYPE_0) {
+            if (frame.MSequenceType == MSequenceType.TYPE_0) {
               pdOutLength = 0;
               pdInLength = 0;
               odLength = 1;
-            } else if (master.MSequenceType == MSequenceType.TYPE_1) {
+            } else if (frame.MSequenceType == MSequenceType.TYPE_1) {
               // In Type 1 with unknown state all lengths stay 0, so the next byte is the CKS.
               if (operateState == OperateState.UNKNOWN) {
                 // Nothing to send or receive
@@ -93,9 +93,9 @@ namespace Ellenex.IolinkAnalyzer {
               } else if (operateState == OperateState.OPERATE) {
                 // Legacy devices use a fixed 2-byte payload instead of odLenOperate.
                 if (isLegacyDevice == false) {
-                  if (master.ComChannel == ComChannel.PROCESS) {
+                  if (frame.ComChannel == ComChannel.PROCESS) {
                     odLength = 0;
-                    if (master.AccessType == AccessType.ACCESS_READ) {
+                    if (frame.AccessType == AccessType.ACCESS_READ) {
                       pdOutLength = 0;
                       pdInLength = odLenOperate;
                     } else {
@@ -108,9 +108,9 @@ namespace Ellenex.IolinkAnalyzer {
                     pdInLength = 0;
                   }
                 } else {
-                  if (master.ComChannel == ComChannel.PROCESS) {
+                  if (frame.ComChannel == ComChannel.PROCESS) {
                     odLength = 0;
-                    if (master.AccessType == AccessType.ACCESS_READ) {
+                    if (frame.AccessType == AccessType.ACCESS_READ) {
                       pdOutLength = 0;
                       pdInLength = 2;
                     } else {
@@ -124,7 +124,7 @@ namespace Ellenex.IolinkAnalyzer {
                   }
                 }
               }
-            } else if (master.MSequenceType == MSequenceType.TYPE_2) {
+            } else if (frame.MSequenceType == MSequenceType.TYPE_2) {
               if (operateState == OperateState.OPERATE) {
                 odLength = odLenOperate;
                 pdOutLength = pdOutLen;
@@ -141,49 +141,49 @@ namespace Ellenex.IolinkAnalyzer {
             }
 
             if (isLastByte) {
-              if ((pdOutLength == 0) && (master.AccessType == AccessType.ACCESS_READ)) {
+              if ((pdOutLength == 0) && (frame.AccessType == AccessType.ACCESS_READ)) {
                 // A read with no PD out ends the master part at CKT, so its checksum can still be
                 // checked; anything else is incomplete.
-                master.MasterChecksumCalculated = calcChecksum(master.RawBytes, 0, i, true);
+                frame.MasterChecksumCalculated = calcChecksum(frame.RawBytes, 0, i, true);
               } else {
-                master.ParsingErrorMasterPart = true;
+                frame.ParsingErrorMasterPart = true;
               }
-              master.ParsingErrorDevicePart = true;
+              frame.ParsingErrorDevicePart = true;
               addToList = true;
               state = ParseState.MC;
             } else {
               if (pdOutLength > 0) {
                 state = ParseState.PD_OUT;
               } else if (odLength > 0) {
-                if (master.AccessType == AccessType.ACCESS_READ) {
+                if (frame.AccessType == AccessType.ACCESS_READ) {
                   // For a read without PD out the master part is MC and CKT only, length i = 1.
-                  master.MasterChecksumCalculated = calcChecksum(master.RawBytes, 0, i, true);
+                  frame.MasterChecksumCalculated = calcChecksum(frame.RawBytes, 0, i, true);
                   state = ParseState.OD_READ;
                 } else {
                   state = ParseState.OD_WRITE;
                 }
               } else if (pdInLength > 0) {
                 // MC and CKT included: length is i + 1.
-                master.MasterChecksumCalculated = calcChecksum(master.RawBytes, 0, i + 1, true);
+                frame.MasterChecksumCalculated = calcChecksum(frame.RawBytes, 0, i + 1, true);
                 state = ParseState.PD_IN;
               } else {
                 // No PD and no OD: the device part is the CKS alone.
-                master.MasterChecksumCalculated = calcChecksum(master.RawBytes, 0, i + 1, true);
+                frame.MasterChecksumCalculated = calcChecksum(frame.RawBytes, 0, i + 1, true);
                 state = ParseState.CKS;
               }
             }
             break;
           case ParseState.OD_READ:
             if (isLastByte) {
-              master.OnRequestDataLen = (uint)odLenCounter;
-              master.ParsingErrorDevicePart = true;
+              frame.OnRequestDataLen = (uint)odLenCounter;
+              frame.ParsingErrorDevicePart = true;
               addToList = true;
               state = ParseState.MC;
             } else {
-              if (odLenCounter < master.OnRequestData.Length) {
-                master.OnRequestData[odLenCounter] = data;
+              if (odLenCounter < frame.OnRequestData.Length) {
+                frame.OnRequestData[odLenCounter] = data;
               } else {
-                master.ParsingErrorDevicePart = true;
+                frame.ParsingErrorDevicePart = true;
                 addToList = true;
                 // Leaves only the switch; addToList then ends the loop.
                 break;                // BREAK outside if
@@ -192,7 +192,7 @@ namespace Ellenex.IolinkAnalyzer {
 
               // Byte count reached: any remaining bytes belong to PD in or the device checksum.
               if (odLenCounter >= odLength) {
-                master.OnRequestDataLen = (uint)odLength;
+                frame.OnRequestDataLen = (uint)odLength;
                 if (pdInLength > 0) {
                   state = ParseState.PD_IN;
                 } else {
@@ -202,31 +202,31 @@ namespace Ellenex.IolinkAnalyzer {
             }
             break;
           case ParseState.OD_WRITE:
-            if (odLenCounter < master.OnRequestData.Length) {
-              master.OnRequestData[odLenCounter] = data;
+            if (odLenCounter < frame.OnRequestData.Length) {
+              frame.OnRequestData[odLenCounter] = data;
             } else {
-              master.ParsingErrorMasterPart = true;
-              master.ParsingErrorDevicePart = true;
+              frame.ParsingErrorMasterPart = true;
+              frame.ParsingErrorDevicePart = true;
               addToList = true;
               break;                // BREAK outside if
             }
             odLenCounter++;
             if (isLastByte) {
-              master.OnRequestDataLen = (uint)odLenCounter;
+              frame.OnRequestDataLen = (uint)odLenCounter;
               // Master part is complete but the capture ended before the device reply.
               if (odLenCounter >= odLength) {
-                master.MasterChecksumCalculated = calcChecksum(master.RawBytes, 0, i + 1, true);
-                master.ParsingErrorDevicePart = true;
+                frame.MasterChecksumCalculated = calcChecksum(frame.RawBytes, 0, i + 1, true);
+                frame.ParsingErrorDevicePart = true;
               } else {
-                master.ParsingErrorMasterPart = true;
-                master.ParsingErrorDevicePart = true;
+                frame.ParsingErrorMasterPart = true;
+                frame.ParsingErrorDevicePart = true;
               }
               addToList = true;
               state = ParseState.MC;
             } else {
               if (odLenCounter >= odLength) {
-                master.OnRequestDataLen = (uint)odLength;
-                master.MasterChecksumCalculated = calcChecksum(master.RawBytes, 0, i + 1, true);
+                frame.OnRequestDataLen = (uint)odLength;
+                frame.MasterChecksumCalculated = calcChecksum(frame.RawBytes, 0, i + 1, true);
                 if (pdInLength > 0) {
                   state = ParseState.PD_IN;
                 } else {
@@ -236,87 +236,87 @@ namespace Ellenex.IolinkAnalyzer {
             }
             break;
           case ParseState.PD_OUT:
-            if (pdOutLenCounter < master.ProcessDataOut.Length) {
-              master.ProcessDataOut[pdOutLenCounter] = data;
+            if (pdOutLenCounter < frame.ProcessDataOut.Length) {
+              frame.ProcessDataOut[pdOutLenCounter] = data;
             } else {
-              master.ParsingErrorMasterPart = true;
-              master.ParsingErrorDevicePart = true;
+              frame.ParsingErrorMasterPart = true;
+              frame.ParsingErrorDevicePart = true;
               addToList = true;
               break;                // BREAK outside if
             }
             pdOutLenCounter++;
 
             if (isLastByte) {
-              master.ProcessDataOutLen = (uint)pdOutLenCounter;
-              if ((pdOutLenCounter >= pdOutLength) && (master.AccessType == AccessType.ACCESS_READ)) {
-                master.MasterChecksumCalculated = calcChecksum(master.RawBytes, 0, i + 1, true);
-                master.ParsingErrorDevicePart = true;
+              frame.ProcessDataOutLen = (uint)pdOutLenCounter;
+              if ((pdOutLenCounter >= pdOutLength) && (frame.AccessType == AccessType.ACCESS_READ)) {
+                frame.MasterChecksumCalculated = calcChecksum(frame.RawBytes, 0, i + 1, true);
+                frame.ParsingErrorDevicePart = true;
               } else {
-                master.ParsingErrorMasterPart = true;
-                master.ParsingErrorDevicePart = true;
+                frame.ParsingErrorMasterPart = true;
+                frame.ParsingErrorDevicePart = true;
               }
               addToList = true;
               state = ParseState.MC;
             } else {
               if (pdOutLenCounter >= pdOutLength) {
-                master.ProcessDataOutLen = (uint)pdOutLength;
+                frame.ProcessDataOutLen = (uint)pdOutLength;
                 // On a read the OD comes from the device, so the master checksum closes after PD
                 // out.
-                if (master.AccessType == AccessType.ACCESS_READ) {
-                  master.MasterChecksumCalculated = calcChecksum(master.RawBytes, 0, i + 1, true);
+                if (frame.AccessType == AccessType.ACCESS_READ) {
+                  frame.MasterChecksumCalculated = calcChecksum(frame.RawBytes, 0, i + 1, true);
                   state = ParseState.OD_READ;
                 } else if (odLength > 0) {
                   state = ParseState.OD_WRITE;
                 } else {
-                  master.MasterChecksumCalculated = calcChecksum(master.RawBytes, 0, i + 1, true);
+                  frame.MasterChecksumCalculated = calcChecksum(frame.RawBytes, 0, i + 1, true);
                   state = ParseState.CKS;
                 }
               }
             }
             break;
           case ParseState.PD_IN:
-            if (pdInLenCounter < master.ProcessDataIn.Length) {
-              master.ProcessDataIn[pdInLenCounter] = data;
+            if (pdInLenCounter < frame.ProcessDataIn.Length) {
+              frame.ProcessDataIn[pdInLenCounter] = data;
             } else {
-              master.ParsingErrorDevicePart = true;
+              frame.ParsingErrorDevicePart = true;
               addToList = true;
               break;                // BREAK outside if
             }
             pdInLenCounter++;
 
             if (isLastByte) {
-              master.ProcessDataInLen = (uint)pdInLenCounter;
-              master.ParsingErrorDevicePart = true;
+              frame.ProcessDataInLen = (uint)pdInLenCounter;
+              frame.ParsingErrorDevicePart = true;
               addToList = true;
               state = ParseState.MC;
             } else {
               if (pdInLenCounter >= pdInLength) {
-                master.ProcessDataInLen = (uint)pdInLength;
+                frame.ProcessDataInLen = (uint)pdInLength;
                 state = ParseState.CKS;
               }
             }
             break;
           case ParseState.CKS:
-            master.DeviceChecksum = (uint)(data & 0b00111111);
+            frame.DeviceChecksum = (uint)(data & 0b00111111);
             // Device part starts after MC and CKT, plus PD out, plus OD when the master wrote it;
             // e.g. a write with 2 PD out and 1 OD starts at 5.
             var checksumStart = 0;
             checksumStart += 2;
             checksumStart += pdOutLength;
-            if (master.AccessType == AccessType.ACCESS_WRITE) {
+            if (frame.AccessType == AccessType.ACCESS_WRITE) {
               checksumStart += odLength;
             }
             // Covers from checksumStart through this CKS byte inclusive.
-            master.DeviceChecksumCalculated = calcChecksum(master.RawBytes, checksumStart, i + 1 - checksumStart, false);
+            frame.DeviceChecksumCalculated = calcChecksum(frame.RawBytes, checksumStart, i + 1 - checksumStart, false);
             if (((data & 0b10000000) >> 7) != 0) {
-              master.EventFlag = Ellenex.IolinkAnalyzer.EventFlag.SET;
+              frame.EventFlag = Ellenex.IolinkAnalyzer.EventFlag.SET;
             } else {
-              master.EventFlag = Ellenex.IolinkAnalyzer.EventFlag.NONE;
+              frame.EventFlag = Ellenex.IolinkAnalyzer.EventFlag.NONE;
             }
             if (((data & 0b01000000) >> 6) != 0) {
-              master.PDValid = PDValid.INVALID;
+              frame.PDValid = PDValid.INVALID;
             } else {
-              master.PDValid = PDValid.VALID;
+              frame.PDValid = PDValid.VALID;
             }
             addToList = true;
 
@@ -325,13 +325,13 @@ namespace Ellenex.IolinkAnalyzer {
         }
 
         if (addToList) {
-          master.OperateState = operateState;
-          master.Id = frameId++;
+          frame.OperateState = operateState;
+          frame.Id = frameId++;
           break;
         }
       }
 
-      return (master);
+      return (frame);
     }
 
     /// <summary>
