@@ -37,12 +37,12 @@ namespace Ellenex.Iodd
 
             // The high nibble of the first byte selects the message kind; the low nibble is a
             // sub-command or, for segments, the flow counter.
-            byte b1 = (byte)(bytes[0] >> 4);
-            byte b2 = (byte)(bytes[0] & 0x0F);
-            switch(b1)
+            byte highNibble = (byte)(bytes[0] >> 4);
+            byte lowNibble = (byte)(bytes[0] & 0x0F);
+            switch(highNibble)
             {
                 case 0x01:
-                    switch(b2)
+                    switch(lowNibble)
                     {
                         case 0x00:
                             {
@@ -87,7 +87,7 @@ namespace Ellenex.Iodd
                         // Segment
                         var parser = new BlobChannelIndex(TransmissionType.Segment);
                         // Flow is left null for every kind except Segment and LastSegment.
-                        parser.Flow = b2;
+                        parser.Flow = lowNibble;
                         // The empty check at entry guarantees at least one byte here, so this test
                         // always holds and SegmentData is never null for Segment.
                         if(bytes.Length >= 1)
@@ -109,7 +109,7 @@ namespace Ellenex.Iodd
                             return new BlobChannelIndex(TransmissionType.PARSE_ERROR);
 
                         var parser = new BlobChannelIndex(TransmissionType.LastSegment);
-                        parser.Flow = b2;
+                        parser.Flow = lowNibble;
                         if(bytes.Length > 1)
                             parser.SegmentData = bytes.Skip(1).ToArray();
                         else
@@ -135,7 +135,7 @@ namespace Ellenex.Iodd
 
                 case 0x0F:
                     {
-                        switch(b2)
+                        switch(lowNibble)
                         {
                             case 0x00:
                                 {

@@ -8,14 +8,14 @@ namespace Ellenex.Util
     {
         public static void FlushFolder(string path)
         {
-            var file = new DirectoryInfo(path);
+            var directory = new DirectoryInfo(path);
             // Only the contents are removed; the folder itself stays, and a missing folder throws.
-            foreach (var f in file.GetFiles())
+            foreach (var f in directory.GetFiles())
             {
                 f.Delete();
             }
 
-            foreach (var subfolder in file.GetDirectories())
+            foreach (var subfolder in directory.GetDirectories())
             {
                 // Subfolders are deleted recursively with all their contents.
                 subfolder.Delete(true);

@@ -236,12 +236,12 @@ namespace Ellenex.IolinkAnalyzer.FileHandling
 
             IolinkParserSettings settings = GetSettings();
 
-            IolinkParser _parser = new IolinkParser(settings);
+            IolinkParser parser = new IolinkParser(settings);
             IolinkDeviceInfo deviceInfo = new IolinkDeviceInfo();
 
             var rawFrames = GetRawFrames();
 
-            _parser.RestartParsing(settings);
+            parser.RestartParsing(settings);
             deviceInfo.RestartParsing();
 
             foreach (IolinkRawFrame item in rawFrames)
@@ -249,7 +249,7 @@ namespace Ellenex.IolinkAnalyzer.FileHandling
                 try
                 {
                     Frame frame;
-                    _parser.ParseRawFrame(item, out frame);
+                    parser.ParseRawFrame(item, out frame);
 
                     IolinkEvent evt = null;
                     IList<Isdu> isduList;
@@ -257,7 +257,7 @@ namespace Ellenex.IolinkAnalyzer.FileHandling
 
                     if (frame != null)
                     {
-                        _parser.ProcessFrame(frame, out evt, out isduList, out tfs);
+                        parser.ProcessFrame(frame, out evt, out isduList, out tfs);
                         if (frame != null)
                         {
                             deviceInfo.ParseFrame(frame);

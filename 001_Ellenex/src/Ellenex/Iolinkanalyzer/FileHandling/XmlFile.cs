@@ -69,7 +69,7 @@ namespace Ellenex.IolinkAnalyzer.FileHandling
         #endregion Static Methods
     }
 
-    public static class MyExtensions
+    public static class CaptureFileXmlExtensions
     {
         public static void WriteXmlZipped(this CaptureFileXml xml, string outFile)
         {
@@ -97,7 +97,7 @@ namespace Ellenex.IolinkAnalyzer.FileHandling
             public ItemXml() { }
         #endregion Constructors
         }
-        #endregion Framexml
+        #endregion XmlItem
 
     #region FrameXml
     /// <summary>
