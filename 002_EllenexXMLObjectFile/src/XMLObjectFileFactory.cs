@@ -19,11 +19,11 @@ namespace Ellenex.XMLObjectFile
 		/// <param name="filename">The file name to read.</param>
 		public static T ReadXml<T>(string filename)
 		{
-			T xJointMapping;
+			T result;
 			using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read)) {
-				xJointMapping = ReadXml<T>(fs);
+				result = ReadXml<T>(fs);
 			}
-			return xJointMapping;
+			return result;
 		}
 		/// <summary>
 		/// Read XML from a stream.
@@ -33,8 +33,7 @@ namespace Ellenex.XMLObjectFile
 		public static T ReadXml<T>(Stream stream)
 		{
 			XmlSerializer xmlSerializer = new XmlSerializer(typeof(T));
-			T t = (T)xmlSerializer.Deserialize(stream);
-			return t;
+			return (T)xmlSerializer.Deserialize(stream);
 		}
 		/// <summary>
 		/// Read XML from a string
@@ -43,22 +42,22 @@ namespace Ellenex.XMLObjectFile
 		/// <param name="text">Text created with WriteXMLToString to read.</param>
 		public static T ReadXmlString<T>(string text)
 		{
-			T xEffectMethod;
+			T result;
 			XmlSerializer xmlSerializer = new XmlSerializer(typeof(T));
 			// The text must hold a whole document; empty text makes Deserialize throw.
 			using (System.IO.TextReader reader = new System.IO.StringReader (text)) {
-				xEffectMethod = (T)xmlSerializer.Deserialize(reader);
+				result = (T)xmlSerializer.Deserialize(reader);
 			}
-			return xEffectMethod;
+			return result;
 		}
 
 		public static T ReadCompressedXml<T>(string filename)
 		{
-			T xJointMapping;
+			T result;
 			using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read)) {
-				xJointMapping = ReadCompressedXml<T>(fs);
+				result = ReadCompressedXml<T>(fs);
 			}
-			return xJointMapping;
+			return result;
 		}
 
 		public static T ReadCompressedXml<T>(Stream stream)
@@ -66,9 +65,9 @@ namespace Ellenex.XMLObjectFile
 			// Closing this gzip stream also closes the caller's stream, so the stream cannot be
 			// used after this method returns.
 			GZipStream compressed = new GZipStream(stream, CompressionMode.Decompress);
-			T xJointMapping = ReadXml<T>(compressed);
+			T result = ReadXml<T>(compressed);
 			compressed.Close();
-			return xJointMapping;
+			return result;
 		}
 
 		public static void WriteXml<T>(T t, string filename, XmlSerializerNamespaces namespaces, bool omitXmlDeclaration)
@@ -96,14 +95,14 @@ namespace Ellenex.XMLObjectFile
 		/// <typeparam name="T">1st type parameter.</typeparam>
 		public static void WriteXml<T>(Stream stream, T t, XmlSerializerNamespaces namespaces, bool omitXmlDeclaration)
 		{
-			XmlSerializer xmlSerializer1 = new XmlSerializer(typeof(T));
+			XmlSerializer xmlSerializer = new XmlSerializer(typeof(T));
 			XmlWriterSettings settings = new XmlWriterSettings();
 			settings.OmitXmlDeclaration = omitXmlDeclaration;
 			settings.Indent = true;
 			// The output is indented for readability. The declaration is left out only when
 			// omitXmlDeclaration is true.
 			XmlWriter tWriter = XmlWriter.Create(stream, settings);
-			xmlSerializer1.Serialize(tWriter, t, namespaces);
+			xmlSerializer.Serialize(tWriter, t, namespaces);
 		}
 		/// <summary>
 		/// Write this object to a string as xml.
