@@ -17,7 +17,7 @@ namespace Ellenex.IolinkAnalyzer.AnalyzerCom
             var buffer = new List<byte>();
             this.SendStartMessage(buffer);
             this.SendByteEscapedWithChecksum(buffer, 0);
-            // 4 is the set-mode command ID; it is written literally, not taken from MsgId.
+            // The set-mode command ID.
             this.SendByteEscapedWithChecksum(buffer, (byte)MsgId.SET_MODE);
             // The SetMode value is sent as a single byte.
             this.SendByteEscapedWithChecksum(buffer, (byte)SetMode);
